@@ -14,6 +14,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Media.Animation;
 using System.ServiceProcess;
 using System.Windows.Threading;
+using NavigateProInstallerExe.Utils;
 namespace NavigateProInstallerExe
 {
     /// <summary>

@@ -16,6 +16,7 @@ using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Interop;
 using System.Windows.Threading;
+using NavigateProInstallerExe.Utils;
 
 namespace NavigateProInstallerExe
 {
