@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Threading.Tasks;
 using System.Management.Automation;
-using Plantronics.HubSDK.InternalTools.SpokesSDK;
 using System.Management;
 using Microsoft.Win32;
 using System.Collections.Concurrent;

@@ -367,7 +367,7 @@ namespace NavigateProInstallerExe
         }
 
         // Execute a command-line process using a custom CommandLine object
-        private void ExecuteCommandlineObject(string applicationName, string arguments, string workingDirectory, bool requireAdminMode)
+        private void ExecuteCommandlineObject(string applicationName, string arguments, string workingDirectory, bool requireAdminMode = true)
         {
             try
             {

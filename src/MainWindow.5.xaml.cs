@@ -185,13 +185,13 @@ namespace NavigateProInstallerExe{
                                     case (InstallationState.APPLICATION_NOT_INSTALLED):
                                         runNextStateNow = false;
                                         break;
-                                    // For the UNKNOWN and UP_TO_DATE cases, runNextStateNow keeps
+                                    // For the UNKNOWN and SAME cases, runNextStateNow keeps
                                     // its value of false from above, so the loop goes on to the
                                     // next state immediately.
                                     case (InstallationState.APPLICATION_UNKNOWN_STATE):
                                         UninstallCurrentNavigatePro.Content = "Unable to find the installed version number of Navigate Pro";
                                         break;
-                                    case (InstallationState.APPLICATION_INSTALLED_IS_UP_TO_DATE_VERSION):
+                                    case (InstallationState.APPLICATION_INSTALLED_IS_SAME_VERSION):
                                         UninstallCurrentNavigatePro.Content = "Navigate Pro installed is current version: " + m_svdCurrentInstalledVersion;
                                         break;
                                 }
@@ -268,6 +268,7 @@ namespace NavigateProInstallerExe{
                             }
                         }
                         break;
+                    case Enum_InstallationState.UNINSTALL_NAVIGATE:
                     case Enum_InstallationState.UNINSTALL_SELECTVOICEDESKTOP:
                         {
                             if (m_isUninstallSelectVoiceDesktop)
@@ -440,7 +441,7 @@ namespace NavigateProInstallerExe{
                         descString = "INSTALLING_VS2015_PREREQUISITES";
                         InstallingNavigatePro.Visibility = Visibility.Visible;
                         m_installationState = Enum_InstallationState.INSTALLING_NEW_SELECTVOICEDESKTOP;
-                        // Every status except APPLICATION_INSTALLED_IS_UP_TO_DATE_VERSION leads to
+                        // Every status except APPLICATION_INSTALLED_IS_SAME_VERSION leads to
                         // an install. That includes unknown and newer versions, so a newer
                         // installed copy is replaced.
                         if ((m_svd_InstallationStatus == InstallationState.APPLICATION_INSTALLED_IS_OLD_VERSION)  ||

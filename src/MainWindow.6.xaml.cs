@@ -28,7 +28,6 @@ using MessageBox = System.Windows.MessageBox;
 using Path = System.IO.Path;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices.ComTypes;
-using NavigateSFB_GUI.NativeMethods;
 
 using System.Management.Automation;
 

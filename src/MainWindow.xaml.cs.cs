@@ -114,9 +114,9 @@ namespace NavigateProInstallerExe
                 // InstallationProcessExited runs.
                 m_navigateProcess.EnableRaisingEvents = true;
 
-                // The same executable is relaunched, so commandlineArgStr decides which work the
-                // elevated copy does.
-                procInfo.Arguments = commandlineArgStr;
+                // The same executable is relaunched with commandlineArgStr in front of the user's
+                // own options, so the elevated copy does the work that was asked for.
+                procInfo.Arguments = CreateNewCommandLineArg(commandlineArgStr);
                 m_navigateProcess.StartInfo = procInfo;
                 m_navigateProcess.Start();
             }
