@@ -20,6 +20,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Linq;
 using System.ComponentModel.Design;
+using DownloadExchange;
 
 namespace NavigateProInstallerExe
 {
@@ -424,6 +425,7 @@ namespace NavigateProInstallerExe
             }
 
             InitializeComponent();
+            DownloadListInstallationFileCombobox.ItemsSource = m_listDownloadFileName;
         }
 
         public string DecryptString(string encriptedStr)
