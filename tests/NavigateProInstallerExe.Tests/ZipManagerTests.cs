@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+using Xunit;
+
+namespace NavigateProInstallerExe.Tests
+{
+    public class ZipManagerTests : IDisposable
+    {
+        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "ZipManagerTests-" + Guid.NewGuid().ToString("N"));
+        private readonly ZipManager m_zipManager = new ZipManager(new MainWindow());
+
+        public ZipManagerTests()
+        {
+            Directory.CreateDirectory(m_folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(m_folder, true);
+        }
+
+        private string MakeInstallationZip()
+        {
+            string zipFile = Path.Combine(m_folder, "SelectVoiceDesktop-2.2.0.22.zip");
+            using (ZipArchive archive = ZipFile.Open(zipFile, ZipArchiveMode.Create))
+            {
+                ZipArchiveEntry entry = archive.CreateEntry("SelectVoiceDesktop-2.2.0.22/Installation/SelectVoiceDesktop.msi");
+                using (Stream stream = entry.Open())
+                {
+                    byte[] data = Encoding.ASCII.GetBytes(new string('x', 5000) + "msi payload" + Guid.NewGuid());
+                    stream.Write(data, 0, data.Length);
+                }
+            }
+            return zipFile;
+        }
+
+        [Fact]
+        public void AValidZipPassesTheCheckAndExtractsItsInstallationFolder()
+        {
+            string zipFile = MakeInstallationZip();
+            string extractTo = Path.Combine(m_folder, "extract");
+
+            Assert.True(m_zipManager.IsZipFileValid(zipFile));
+            Assert.True(m_zipManager.ExtractAllToDirectory(zipFile, extractTo));
+            Assert.True(File.Exists(Path.Combine(extractTo, "SelectVoiceDesktop-2.2.0.22", "Installation", "SelectVoiceDesktop.msi")));
+        }
+
+        [Fact]
+        public void DamagedOrTruncatedZipsFailTheCheckAndTheExtraction()
+        {
+            string zipFile = MakeInstallationZip();
+            byte[] bytes = File.ReadAllBytes(zipFile);
+
+            string truncated = Path.Combine(m_folder, "truncated.zip");
+            File.WriteAllBytes(truncated, bytes[..(bytes.Length / 2)]);
+            Assert.False(m_zipManager.IsZipFileValid(truncated));
+            Assert.False(m_zipManager.ExtractAllToDirectory(truncated, Path.Combine(m_folder, "extract-truncated")));
+
+            // Damage the compressed data of the entry (it starts after the 30-byte local header
+            // and the entry name), so the archive still opens but the entry does not read back.
+            string damaged = Path.Combine(m_folder, "damaged.zip");
+            int nameLength = BitConverter.ToUInt16(bytes, 26);
+            for (int i = 30 + nameLength; i < 30 + nameLength + 8; i++)
+            {
+                bytes[i] ^= 0xFF;
+            }
+            File.WriteAllBytes(damaged, bytes);
+            Assert.False(m_zipManager.IsZipFileValid(damaged));
+
+            Assert.False(m_zipManager.IsZipFileValid(Path.Combine(m_folder, "missing.zip")));
+        }
+    }
+}
