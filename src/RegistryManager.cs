@@ -91,16 +91,17 @@ namespace NavigateProInstallerExe
 
         public void WriteRegistryToLocalMachineSetting(string name, int value, bool isFlushed = false)
         {
-            Write(LocalMachine32(), m_localMachineKey, name, value, RegistryValueKind.DWord);
-            if (isFlushed)
-            {
-                Flush(LocalMachine32(), m_localMachineKey);
-            }
+            WriteLocalMachine(name, value, RegistryValueKind.DWord, isFlushed);
         }
 
         public void WriteRegistryToLocalMachineSetting(string name, string value, bool isFlushed = false)
         {
-            Write(LocalMachine32(), m_localMachineKey, name, value, RegistryValueKind.String);
+            WriteLocalMachine(name, value, RegistryValueKind.String, isFlushed);
+        }
+
+        private static void WriteLocalMachine(string name, object value, RegistryValueKind kind, bool isFlushed)
+        {
+            Write(LocalMachine32(), m_localMachineKey, name, value, kind);
             if (isFlushed)
             {
                 Flush(LocalMachine32(), m_localMachineKey);
