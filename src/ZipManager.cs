@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.IO.Compression;
 
 namespace NavigateProInstallerExe
@@ -33,34 +32,17 @@ namespace NavigateProInstallerExe
         }
 
         /// <summary>
-        /// The CRC check: every entry is read through to its end, so a damaged or truncated
-        /// archive, or an entry whose data does not read back in full, makes the file invalid.
+        /// The CRC check: every entry's data is read and compared with its stored CRC-32, so a
+        /// damaged or truncated archive, or an entry whose bytes changed, makes the file invalid.
         /// </summary>
         public bool IsZipFileValid(string zipFile)
         {
             try
             {
-                using (ZipArchive archive = ZipFile.OpenRead(zipFile))
+                using (ICSharpCode.SharpZipLib.Zip.ZipFile archive = new ICSharpCode.SharpZipLib.Zip.ZipFile(zipFile))
                 {
-                    byte[] buffer = new byte[81920];
-                    foreach (ZipArchiveEntry entry in archive.Entries)
-                    {
-                        long length = 0;
-                        using (Stream stream = entry.Open())
-                        {
-                            int read;
-                            while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
-                            {
-                                length += read;
-                            }
-                        }
-                        if (length != entry.Length)
-                        {
-                            return false;
-                        }
-                    }
+                    return archive.TestArchive(true);
                 }
-                return true;
             }
             catch (Exception)
             {

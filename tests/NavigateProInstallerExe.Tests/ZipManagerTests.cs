@@ -21,12 +21,12 @@ namespace NavigateProInstallerExe.Tests
             Directory.Delete(m_folder, true);
         }
 
-        private string MakeInstallationZip()
+        private string MakeInstallationZip(string zipName = "SelectVoiceDesktop-2.2.0.22.zip", CompressionLevel level = CompressionLevel.Optimal)
         {
-            string zipFile = Path.Combine(m_folder, "SelectVoiceDesktop-2.2.0.22.zip");
+            string zipFile = Path.Combine(m_folder, zipName);
             using (ZipArchive archive = ZipFile.Open(zipFile, ZipArchiveMode.Create))
             {
-                ZipArchiveEntry entry = archive.CreateEntry("SelectVoiceDesktop-2.2.0.22/Installation/SelectVoiceDesktop.msi");
+                ZipArchiveEntry entry = archive.CreateEntry("SelectVoiceDesktop-2.2.0.22/Installation/SelectVoiceDesktop.msi", level);
                 using (Stream stream = entry.Open())
                 {
                     byte[] data = Encoding.ASCII.GetBytes(new string('x', 5000) + "msi payload" + Guid.NewGuid());
@@ -68,6 +68,14 @@ namespace NavigateProInstallerExe.Tests
             }
             File.WriteAllBytes(damaged, bytes);
             Assert.False(m_zipManager.IsZipFileValid(damaged));
+
+            // Flip one byte of a stored entry's data: it keeps its length, and only its CRC-32 tells.
+            string flipped = MakeInstallationZip("flipped.zip", CompressionLevel.NoCompression);
+            byte[] flippedBytes = File.ReadAllBytes(flipped);
+            Assert.Equal(0, BitConverter.ToUInt16(flippedBytes, 8));
+            flippedBytes[30 + BitConverter.ToUInt16(flippedBytes, 26) + BitConverter.ToUInt16(flippedBytes, 28) + 100] ^= 0x01;
+            File.WriteAllBytes(flipped, flippedBytes);
+            Assert.False(m_zipManager.IsZipFileValid(flipped));
 
             Assert.False(m_zipManager.IsZipFileValid(Path.Combine(m_folder, "missing.zip")));
         }
