@@ -238,6 +238,7 @@ namespace NavigateProInstallerExe{
                                 }
                                 else if (m_removePlantronicsSupport)
                                 {
+                                    m_installationState = Enum_InstallationState.INSTALLING_PLANTRONICES_SpokesSDKStartup;
                                     if ((m_plantronics_HUB_SDK_Startup_InstallationStatus != InstallationState.APPLICATION_NOT_INSTALLED) && (m_plantronics_HUB_SDK_Startup_InstallationStatus != InstallationState.APPLICATION_UNKNOWN_STATE))
                                     {
                                         m_installingstatus = "Uninstalling Plantronics Hub headsets support ...";

@@ -262,7 +262,8 @@ namespace NavigateProInstallerExe
 
         /// <summary>
         /// Puts the given argument in front of the current arguments, leaving out the executable
-        /// path. The result ends with a trailing space, for example "-x -file a.zip ".
+        /// path. An argument that holds a space is quoted, so it reaches the new process whole. The
+        /// result ends with a trailing space, for example "-x -file a.zip ".
         /// </summary>
         public string CreateNewCommandLineArg(string newComandlineArg)
         {
@@ -274,7 +275,7 @@ namespace NavigateProInstallerExe
             builder.Append(' ');
             for (int i = 1; i < lenOfArgs; i++)
             {
-                builder.Append(args[i]);
+                builder.Append(args[i].Contains(" ") ? "\"" + args[i] + "\"" : args[i]);
                 builder.Append(' ');
             }
             return builder.ToString();
@@ -370,8 +371,9 @@ namespace NavigateProInstallerExe
                 {
                     m_isOutputToLogFile = true;
                     // Old log files are cleaned up before logging is set up, so each run starts
-                    // with fresh files.
-                    CleanupLogAndErrorFiles();
+                    // with fresh files; the files the constructor already opened are kept.
+                    if (m_outputFileStreamWriter == null)
+                        CleanupLogAndErrorFiles();
                     SetupConsoleOutputAndErrorFileLog();
                 }
                 else if (valString == "console")
@@ -403,6 +405,10 @@ namespace NavigateProInstallerExe
                 else if (val == "remove")
                 {
                     m_removePlantronicsSupport = true;
+                    // Recorded as the window's remove handler does, so loading the saved setting
+                    // later does not turn the removal back into an add.
+                    m_registryManager.WriteRegistry("PlantronicsHeadsetSupportEnable", 0);
+                    m_registryManager.WriteRegistryToLocalMachineSetting("PlantronicsHeadsetSupportEnable", 0);
                 }
             }
 
