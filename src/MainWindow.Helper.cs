@@ -256,8 +256,8 @@ namespace NavigateProInstallerExe
         }
         /// <summary>
         /// Finds a running client with a known window title and starts a background thread that
-        /// signals m_waitForNavigateProToQuitEvent when it exits. If nothing matches, no thread is
-        /// started and the event is not set here.
+        /// signals m_waitForNavigateProToQuitEvent when it exits. If nothing matches, the client has
+        /// already quit, and the event is set at once.
         /// </summary>
         private void SetupWaitForNavigateProToTerminate()
         {
@@ -320,6 +320,10 @@ namespace NavigateProInstallerExe
                     string s = ex.Message;
                     MessageBox.Show(this, @"Subscribling exit event error: " + "\n\n" + s, @"Error: subscribling Navigate Pro instance running", System.Windows.MessageBoxButton.OK, MessageBoxImage.Hand);
                 }
+            }
+            else
+            {
+                m_waitForNavigateProToQuitEvent.Set();
             }
         }
         /// <summary>

@@ -854,10 +854,9 @@ namespace NavigateProInstallerExe
         // wait for Navigate Pro to quit
         public void DoWork_WaitForNavigateProQuit(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
-            // The event is reset after setup and before the wait. A signal sent between setup and
-            // the reset would be lost.
-            SetupWaitForNavigateProToTerminate();
+            // The event is reset before setup, so a signal sent during setup is not lost.
             m_waitForNavigateProToQuitEvent.Reset();
+            SetupWaitForNavigateProToTerminate();
             m_waitForNavigateProToQuitEvent.WaitOne(); // wait for the thread to signal you are done!
         }
 

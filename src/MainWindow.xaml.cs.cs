@@ -153,10 +153,6 @@ namespace NavigateProInstallerExe
             m_svd_InstallationStatus = GetApplicationInstalledState(m_svd, m_svdVersion, is32BitSubkey,
                                                                     m_svdCurrentInstalledProductCodeSearchStr, false,
                                                                     ref m_svdCurrentInstalledVersion, ref m_svdCurrentInstalledProductCode);
-            // A non-empty product code means an existing installation was found. This flag later
-            // decides which installed version is reported and used as the previous version.
-            m_isUninstallSelectVoiceDesktop = (m_svdCurrentInstalledProductCode.Length > 0);
-
             // try again with 32 bit regKey (WOW6432Node)
             if (m_svd_InstallationStatus == InstallationState.APPLICATION_NOT_INSTALLED)
             {
@@ -167,6 +163,9 @@ namespace NavigateProInstallerExe
                                                             m_svdCurrentInstalledProductCodeSearchStr, false,
                                                             ref m_svdCurrentInstalledVersion, ref m_svdCurrentInstalledProductCode);
             }
+            // A non-empty product code means an existing installation was found. This flag later
+            // decides which installed version is reported and used as the previous version.
+            m_isUninstallSelectVoiceDesktop = (m_svdCurrentInstalledProductCode.Length > 0);
 
             // Check if any internal versions was pre-installed.
             m_svd_InstallationStatus = InstallationState.APPLICATION_INSTALLED_IS_NEWER_VERSION; // install version because sv version not found.
