@@ -19,6 +19,8 @@ namespace NavigateProInstallerExe.Controls
         public double AngleOfProgress { get; set; }
         private long m_durationInterval;
         private int direction;
+        // The Rendering handler of the running chain, so that it can be detached.
+        private EventHandler m_onRendering;
 
         /// <summary>
         /// Divisor for elapsed milliseconds in Start, so one full turn takes this many
@@ -45,8 +47,8 @@ namespace NavigateProInstallerExe.Controls
 
             ProgressColor = m_progressColor;
 
-            // Any visibility flip resets the angle and the counter, and a new Start chain begins
-            // only when the control becomes Visible.
+            // Any visibility flip resets the angle and the counter. The chain stops when the
+            // control is no longer seen, and a new one begins when it is seen again.
             IsVisibleChanged += (_h, _e) =>
             {
                 m_durationInterval = 0;
@@ -57,8 +59,9 @@ namespace NavigateProInstallerExe.Controls
         }
 
         /// <summary>
-        /// Each call attaches a fresh Rendering handler; on reaching 360 it detaches itself and
-        /// calls Start again, so a single chain loops indefinitely once started.
+        /// Each call detaches the running chain's Rendering handler and attaches a fresh one; on
+        /// reaching 360 it detaches itself and calls Start again, so a single chain loops until
+        /// the control is no longer seen.
         /// </summary>
         public void Start()
         {
@@ -96,16 +99,21 @@ namespace NavigateProInstallerExe.Controls
                 // Update the progress bar angle with the incremented angle.
                 AngleOfProgress = inc;
             }
-            // Attach the onRendering function to the rendering event.
-            CompositionTarget.Rendering += onRendering;
+            // Attach the onRendering function to the rendering event, in place of the one before.
+            CompositionTarget.Rendering -= m_onRendering;
+            m_onRendering = onRendering;
+            CompositionTarget.Rendering += m_onRendering;
             // Start the stopwatch to measure elapsed time.
             sw.Start();
         }
 
         private void updateWhenBecomeVisibleChanged()
         {
-            if (Visibility != Visibility.Visible)
+            if (!IsVisible)
+            {
+                CompositionTarget.Rendering -= m_onRendering;
                 return;
+            }
             Start();
         }
     }
