@@ -504,8 +504,8 @@ namespace NavigateProInstallerExe
                             // Setting this event releases DoWork_WaitForInstallationComplete, and
                             // the end of that worker then runs DoWork_CompletedInstallation.
                             m_installationCompletedSignalEvent.Set();
+                            bInstallCompleted = true;
                         }
-                        bInstallCompleted = true;
 
                         break;
                     case Enum_InstallationState.INSTALL_USER_LOGIN_INFORMATION:
@@ -609,11 +609,15 @@ namespace NavigateProInstallerExe
                 Environment.Exit(5);
             }
 
-            // A command-line install always exits here with code 0 after the Enter key press. The
-            // interactive code below only runs for installs not started from the command line.
+            // A command-line install always exits here after the Enter key press, with code 0 on
+            // success and INSTALLATION_FAILED otherwise. The interactive code below only runs for
+            // installs not started from the command line.
             if (m_installFromCommandline)
             {
-                ConsoleWriteOutput("Installation success");
+                if (m_isInstallationFailed)
+                    ConsoleWriteError(ErrorCode.INSTALLATION_FAILED.ToString());
+                else
+                    ConsoleWriteOutput("Installation success");
                 // The icon cache refresh and the launch only happen for the first instance of an
                 // install that did not fail.
                 if (!m_isInstallationFailed && m_isFirstInstance)
@@ -627,7 +631,7 @@ namespace NavigateProInstallerExe
                     }
                 }
                 keybd_event(VK_RETURN, 0, 1, 0);
-                Environment.Exit(0);
+                Environment.Exit(m_isInstallationFailed ? (int)ErrorCode.INSTALLATION_FAILED : 0);
             }
 
             if (!m_isInstallationFailed)
@@ -654,8 +658,8 @@ namespace NavigateProInstallerExe
                         if (MessageBox.Show(this, "Installer will quit.\n\nLaunch SelectVoice Desktop?",
                             "Installation complete", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                         {
-                            // The launch runs on a worker task, and the process exits just after.
-                            Task.Run(() => { LaunchSelectVoiceDesktop(); });
+                            // The launch is started here, and the process exits just after.
+                            LaunchSelectVoiceDesktop();
                             m_installationState = Enum_InstallationState.LAUNCH_NAVIGATE_PRO;
                         }
                         else
@@ -665,7 +669,7 @@ namespace NavigateProInstallerExe
                     }
                     else
                     {
-                        Task.Run(() => { LaunchSelectVoiceDesktop(); });
+                        LaunchSelectVoiceDesktop();
                         m_installationState = Enum_InstallationState.LAUNCH_NAVIGATE_PRO;
                     }
                     // The process exits with code 0 after a successful install that has launch
@@ -820,6 +824,9 @@ namespace NavigateProInstallerExe
                             // skipped without any message.
                             if (Directory.Exists(strTemp))
                             {
+                                // Each user's Roaming copy starts off, so it is never written to
+                                // the file of a user before.
+                                bIsSet = false;
                                 strUserInfoRoaming = strTemp + @"\AppData\Roaming";
                                 if (Directory.Exists(strUserInfoRoaming))
                                 {

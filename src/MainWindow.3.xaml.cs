@@ -184,14 +184,13 @@ namespace NavigateProInstallerExe
             {
                 if (m_installFromCommandline == false)
                 {
-                    // This runs on a worker task so the click handler returns at once.
-                    // MessageBox.Show with an owner window from a non-UI thread depends on WPF
-                    // accepting the cross-thread owner.
-                    Task.Run(() =>
+                    // This is queued on the UI thread, which owns the window, so the click handler
+                    // returns at once.
+                    Dispatcher.BeginInvoke(new Action(() =>
                  {
                      System.Media.SystemSounds.Exclamation.Play();
                      MessageBox.Show(this, "Please allow the installation to complete", "Warning", MessageBoxButton.OK, MessageBoxImage.Information);
-                 });
+                 }));
                 }
 
             } //end of if()
@@ -282,9 +281,9 @@ namespace NavigateProInstallerExe
                 }
             }
 
-            // The export target is a different relative file than m_userPreferenceFile, so
-            // deleting m_userPreferenceFile does not clear an earlier Navigate1 backup.
-            DeleteFile(m_userPreferenceFile);
+            // The earlier Navigate1 backup, the export target in m_workingdirectory, is removed
+            // first.
+            DeleteFile(m_workingdirectory + "\\Navigate1Registry_Backup.reg");
             string processToRun = "reg.exe";
             string arguments = "export HKEY_CURRENT_USER\\Software\\ValvaRen\\Navigate\\UserPref .\\Navigate1Registry_Backup.reg";
             try
@@ -378,10 +377,9 @@ namespace NavigateProInstallerExe
                 DebugShowWindowsMessagebox("Written Reistry UserPrefIfMac:\n\n" + prefIfMacValue);
             }
 
-            // The old backup is removed before reg.exe runs so that a failed export leaves no
-            // stale file to restore from. reg.exe writes into the working directory under its own
-            // name, not into m_userPreferenceFile.
-            DeleteFile(m_userPreferenceFile);
+            // The old backup, the export target in m_workingdirectory, is removed before reg.exe
+            // runs so that a failed export leaves no stale file to restore from.
+            DeleteFile(m_workingdirectory + "\\NavigateProRegistry_Backup.reg");
             m_debugExecSequenceNumber = 311;
             DebugShowWindowsMessagebox("Start Exporting\n\nHKEY_CURRENT_USER\\Software\\Meldanor\\SelectVoiceDesktop\\UserPref");
             string processToRun = "reg.exe";
@@ -488,8 +486,7 @@ namespace NavigateProInstallerExe
             if (m_isUninstallSelectVoiceDesktop == true)
             {
                 StatusProgress.Content = string.Format("Uninstalling SelectVoice Desktop {0}, please wait.", m_svdCurrentInstalledVersion);
-                UninstallSelectVoiceDesktop();
-                status = true;
+                status = UninstallSelectVoiceDesktop();
             }
             return status;
         }
@@ -605,7 +602,7 @@ namespace NavigateProInstallerExe
             if (m_svdCurrentInstalledProductCode.Length > 0)
             {
                 string uninstall_script_path = @"C:\Program Files (x86)\Telappliant\SelectVoiceDesktop\res\Scripts";
-                string parameters = string.Format(". {0}\\UnpinApp.ps1; Unpin-App -appname 'SelectVoice Desktop'", uninstall_script_path);
+                string parameters = string.Format(". '{0}\\UnpinApp.ps1'; Unpin-App -appname 'SelectVoice Desktop'", uninstall_script_path);
                 Process process = Process.Start(new ProcessStartInfo
                 {
                     FileName = "powershell.exe",

@@ -131,7 +131,7 @@ namespace NavigateProInstallerExe
                 string applicationName = "cmd.exe";
                 // Returns true once the delete command is started; its exit still advances the
                 // installation state like any other command.
-                string arguments = "/C del.exe NavigateProRegistry_Backup.reg /f";
+                string arguments = "/C del /f NavigateProRegistry_Backup.reg";
                 try
                 {
                     ExecuteCommandlineObject(applicationName, arguments, m_workingdirectory, false);
@@ -218,8 +218,8 @@ namespace NavigateProInstallerExe
                 m_launchNavigateProProcess.StartInfo.WorkingDirectory = Path.GetDirectoryName(m_navigatePro2Exe);
                 if (IsUserAdministrator())
                     m_registryManager.WriteRegistry("NavigateSfbOutlookEnable", 0);
-                // Set before Start so a second call returns early; if Start throws the flag stays
-                // true and later launches are skipped.
+                // Set before Start so a second call returns early; if Start throws the flag is
+                // cleared again, so a later launch can try once more.
                 m_isNavigateProRuning = true;
                 m_launchNavigateProProcess.Start();
             }
@@ -228,7 +228,7 @@ namespace NavigateProInstallerExe
                 string message = ex.Message;
                 MessageBox.Show(this, "Fail in starting Navigate Pro II", "Warning: failed to forum", MessageBoxButton.OK, MessageBoxImage.Warning);
                 m_launchNavigateProProcess = null;
-                m_isForumAlreadyOpened = false;
+                m_isNavigateProRuning = false;
             }
         }
 
@@ -261,7 +261,7 @@ namespace NavigateProInstallerExe
                 string message = ex.Message;
                 MessageBox.Show("Fail in starting SelectVoiceDesktop", "Warning: failed to forum", MessageBoxButton.OK, MessageBoxImage.Warning);
                 m_launchNavigateProProcess = null;
-                m_isForumAlreadyOpened = false;
+                m_isNavigateProRuning = false;
             }
         }
 
@@ -331,7 +331,7 @@ namespace NavigateProInstallerExe
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Exception Occurred :{0},{1}", ex.Message, ex.StackTrace.ToString());
+                MessageBox.Show(this, string.Format("Exception Occurred :{0},{1}", ex.Message, ex.StackTrace.ToString()), applicationName, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -352,8 +352,9 @@ namespace NavigateProInstallerExe
             Process process = new Process() { StartInfo = processInfo, EnableRaisingEvents = true };
 
             process.Start();
-            // Standard error and input are redirected but not read, so a child writing a lot to
-            // stderr can block.
+            // Standard error is drained in the background while standard output is read, so a
+            // child writing a lot to stderr cannot block.
+            process.BeginErrorReadLine();
             process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             _ = process.ExitCode;

@@ -221,7 +221,7 @@ namespace NavigateProInstallerExe
         /// <summary>
         /// The vendor-support registry flag is cleared before uninstalling. On failure, both the
         /// registry roots and the files are removed anyway. The installer then either moves on to
-        /// removing vendor support, or exits with code 0.
+        /// removing vendor support, or reports the failure and exits with INSTALLATION_FAILED.
         /// </summary>
         void UninstallAndQuit()
         {
@@ -258,11 +258,10 @@ namespace NavigateProInstallerExe
                 }
                 else
                 {
-                    MessageBox.Show(this, "Uninstall Navigate Pro completed\r\nInstaller will quit.",
-                    "Uninstall Completed", MessageBoxButton.OK, MessageBoxImage.Information);
-                    // This exits the process immediately with code 0, even though the product
-                    // uninstall reported failure.
-                    Environment.Exit(0);
+                    MessageBox.Show(this, "Uninstall Navigate Pro failed\r\nInstaller will quit.",
+                    "Uninstall Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                    // The product uninstall reported failure, so the exit code says so.
+                    Environment.Exit((int)ErrorCode.INSTALLATION_FAILED);
                 }
             }
 
@@ -501,6 +500,10 @@ namespace NavigateProInstallerExe
             else
             {
                 UserInfoFileLabel.Content = "User Login Info File";
+                // With no file there is nothing to import.
+                InstallUserInfoCheckbox.IsChecked = false;
+                InstallUserInfoFileLabelButton.IsEnabled = false;
+                InstallUserInfoCheckbox.IsEnabled = false;
             }
         }
 
@@ -812,8 +815,8 @@ namespace NavigateProInstallerExe
         }
 
         /// <summary>
-        /// Deletes every folder next to the installer whose full path contains the earlier package
-        /// prefix. The match is a substring test on the whole path, not just on the folder name.
+        /// Deletes every folder next to the installer whose name contains the earlier package
+        /// prefix. The match is a substring test on the folder name, not on the whole path.
         /// </summary>
         void DeletePrevExtractInstallFolder()
         {
@@ -826,7 +829,7 @@ namespace NavigateProInstallerExe
                 {
                     foreach (string fullPath in (allDir))
                     {
-                        if (fullPath.Contains("Navigate Pro v1-1-"))
+                        if (Path.GetFileName(fullPath).Contains("Navigate Pro v1-1-"))
                         {
                             Directory.Delete(fullPath, true);
                         }

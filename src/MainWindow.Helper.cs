@@ -153,6 +153,7 @@ namespace NavigateProInstallerExe
                     Marshal.StructureToPtr(cds, pCopyDataStruct, false);
 
                     SendMessage(win0, WM_UPGRADE_NAVIGATE_PRO, IntPtr.Zero, pCopyDataStruct);
+                    Marshal.FreeHGlobal(cds.lpData);
                 }
                 else
                 {
@@ -164,7 +165,8 @@ namespace NavigateProInstallerExe
                 string msg = "An unexpected error has occurred in SendMessageToNavigatePro.  You should exit this program as soon as possible.\n\n";
                 msg += "Exit the program now?\n\nError details:\n";
                 msg += ex.Message;
-                MessageBox.Show(this, msg, "Unexpected error", MessageBoxButton.YesNo, MessageBoxImage.Hand);
+                if (MessageBox.Show(this, msg, "Unexpected error", MessageBoxButton.YesNo, MessageBoxImage.Hand) == MessageBoxResult.Yes)
+                    QuitApplication();
             }
             finally
             {
@@ -223,6 +225,7 @@ namespace NavigateProInstallerExe
                         // waiting for it to be handled.
                         PostThreadMessage(processThreadID, WM_UPGRADE_NAVIGATE_PRO, IntPtr.Zero, pCopyDataStruct);
                     }
+                    Marshal.FreeHGlobal(cds.lpData);
                     isSent = true;
                 }
                 else
@@ -408,6 +411,7 @@ namespace NavigateProInstallerExe
                     // (x86)\Telappliant\SelectVoiceDesktop\SelectVoiceDesktop.exe" -AutoStart 1.
                     string selectVoiceDesktopExePath = @"""" + binPathName + @"\SelectVoiceDesktop.exe" + @"""" + @" -AutoStart 1";
                     key.SetValue("SelectVoiceDesktop", selectVoiceDesktopExePath);
+                    key.Close();
                     m_isNavigateSfbAutoStartupWithoutSfbEnabled = true;
                     m_registryManager.WriteRegistry("NavigateSfbAutoStartupWithoutSfb", 1);
                     AutoStartupNavigateProCheckbox.IsChecked = true;
@@ -443,6 +447,7 @@ namespace NavigateProInstallerExe
                     key.DeleteValue("NavigateSfbAutoStartup", false);
                     key.DeleteValue("NavigatePro", false);
                     key.DeleteValue("SelectVoiceDesktop", false);
+                    key.Close();
                     m_isNavigateSfbAutoStartupWithoutSfbEnabled = false;
                     m_registryManager.WriteRegistry("NavigateSfbAutoStartupWithoutSfb", 0);
                     AutoStartupNavigateProCheckbox.IsChecked = false;
@@ -746,8 +751,8 @@ namespace NavigateProInstallerExe
         }
         /// <summary>
         /// On Return, a new password that matches its confirmation is encrypted, saved, and
-        /// reported through pwdValidated. A mismatch calls pwdInvalidated. Either way the panel is
-        /// then reset.
+        /// reported through pwdValidated. A blank password or a mismatch calls pwdInvalidated.
+        /// Either way the panel is then reset.
         /// </summary>
         private void OnKeyDownHandlerConfirmNewPasswordEntryTextbox(object sender, System.Windows.Input.KeyEventArgs e)
         {
@@ -765,7 +770,13 @@ namespace NavigateProInstallerExe
                 else if (e.Key == System.Windows.Input.Key.Return)
                 {
                     PasswordBox textbox = ConfirmPasswordEntryBox;
-                    if (NewPasswordEntryBox.Password.Length == textbox.Password.Length)
+                    // A blank password is refused, as OK refuses it.
+                    if (string.IsNullOrWhiteSpace(NewPasswordEntryBox.Password) == true)
+                    {
+                        MessageBox.Show(this, @"New passwords is empty", @"Invalid New Password", MessageBoxButton.OK, MessageBoxImage.Information);
+                        pwdInvalidated();
+                    }
+                    else if (NewPasswordEntryBox.Password.Length == textbox.Password.Length)
                     {
                         if (NewPasswordEntryBox.Password == textbox.Password)
                         {
@@ -775,7 +786,13 @@ namespace NavigateProInstallerExe
                             string enOldPwd = m_mainWindow.EncryptString(NewPasswordEntryBox.Password);
                             m_mainWindow.m_registryManager.WriteRegistry("UpdateAutoCheckPwd", enOldPwd, true);
                             MessageBox.Show(this, @"New passwords saved", @"New Password Saved", MessageBoxButton.OK, MessageBoxImage.Information);
-                            pwdValidated();
+                            // As with OK, only a ControlUpdates change waiting on this setup is
+                            // committed.
+                            if (m_isCtrlUpdatesChkBx)
+                            {
+                                m_isCtrlUpdatesChkBx = false;
+                                pwdValidated();
+                            }
                         }
                         else
                         {
@@ -918,6 +935,7 @@ namespace NavigateProInstallerExe
             if (string.IsNullOrWhiteSpace(NewPasswordEntryBox.Password) == true)
             {
                 MessageBox.Show(this, @"New passwords is empty", @"Invalid New Password", MessageBoxButton.OK, MessageBoxImage.Information);
+                m_isChangesIgnored = false;
                 return;
             }
             else
@@ -943,6 +961,7 @@ namespace NavigateProInstallerExe
                         MessageBox.Show(this, "New passwords do not matched.\n Please try again.", @"New Password Errors", MessageBoxButton.OK, MessageBoxImage.Error);
                         NewPasswordEntryBox.Clear();
                         ConfirmPasswordEntryBox.Clear();
+                        m_isChangesIgnored = false;
                         return;
                     }
                 }
@@ -951,6 +970,7 @@ namespace NavigateProInstallerExe
                     MessageBox.Show(this, "New passwords do not matched.\n Please try again.", @"New Password Errors", MessageBoxButton.OK, MessageBoxImage.Error);
                     NewPasswordEntryBox.Clear();
                     ConfirmPasswordEntryBox.Clear();
+                    m_isChangesIgnored = false;
                     return;
                 }
             }

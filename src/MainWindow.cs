@@ -92,7 +92,7 @@ namespace NavigateProInstallerExe
 
                 if (isSucess == true)
                 {
-                    string[] verStringArr = m_filenameOpen.Split('.');
+                    string[] verStringArr = Path.GetFileName(m_filenameOpen).Split('.');
                     m_newInstallationVersion = verStringArr[1] + "." +
                         verStringArr[2] + "." +
                         verStringArr[3] + "." +
@@ -247,7 +247,7 @@ namespace NavigateProInstallerExe
                         currValue = args[i];
                         if (currValue != null)
                         {
-                            if (currValue[0] != '-')
+                            if (currValue.Length == 0 || currValue[0] != '-')
                             {
                                 i++;
                                 dictionary.Add(currArgument, currValue);
@@ -493,7 +493,7 @@ namespace NavigateProInstallerExe
                 //Send VK_RETURN key as current default UI button so automation test can quit
                 keybd_event(VK_RETURN, KEYBOARD_HW_SCAN_CODE, 1, 0);
                 keybd_event(VK_RETURN, KEYBOARD_HW_SCAN_CODE, 3, 0);
-                Environment.Exit(0);
+                Environment.Exit((int)ErrorCode.INSTALLATION_FILE_NOT_FOUND_ERR_CODE);
             }
         }
 
@@ -565,7 +565,8 @@ namespace NavigateProInstallerExe
                         {
                             File.Delete("NavigateRegistry_Backup.reg");
                         }
-                        System.Windows.Application.Current.Shutdown();
+                        // Shutdown belongs to the UI thread, not to this worker.
+                        m_mainWindow.Dispatcher.Invoke(new System.Action(() => System.Windows.Application.Current.Shutdown()));
                     }
                     else
                     {
@@ -573,17 +574,23 @@ namespace NavigateProInstallerExe
                         // to the success flag, which the download manager sets.
                         if (File.Exists(m_downloadedLocation) && !m_zipManager.IsZipFileValid(m_downloadedLocation))
                         {
-                            MessageBox.Show(this, "There is CRC error on this file: " + m_downloadedLocation + "\n\n Installer will quit.",
-                                "CRC Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                            m_registryManager.WriteRegistry("NavigateProInstalling", (int)0);
-                            m_registryManager.WriteRegistry("NavigateProNewInstallation", (int)1);
-                            m_isInstallationCompleted = true;
-                            AllowWindowsRestart();
-                            if (File.Exists("NavigateRegistry_Backup.reg"))
-                            {
-                                File.Delete("NavigateRegistry_Backup.reg");
-                            }
-                            System.Windows.Application.Current.Shutdown();
+                            // The message box and Shutdown belong to the UI thread, not to this
+                            // worker.
+                            m_mainWindow.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal,
+                                 new System.Action(() =>
+                                 {
+                                     MessageBox.Show(this, "There is CRC error on this file: " + m_downloadedLocation + "\n\n Installer will quit.",
+                                         "CRC Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                                     m_registryManager.WriteRegistry("NavigateProInstalling", (int)0);
+                                     m_registryManager.WriteRegistry("NavigateProNewInstallation", (int)1);
+                                     m_isInstallationCompleted = true;
+                                     AllowWindowsRestart();
+                                     if (File.Exists("NavigateRegistry_Backup.reg"))
+                                     {
+                                         File.Delete("NavigateRegistry_Backup.reg");
+                                     }
+                                     System.Windows.Application.Current.Shutdown();
+                                 }));
                         }
                     }
 
@@ -656,15 +663,15 @@ namespace NavigateProInstallerExe
                         isSucess = false;
                         m_debugExecSequenceNumber = 6003;
                         DebugShowWindowsMessagebox(string.Format("Installation directory not found: \n\n {0}", m_installationFullPathSubDirectory));
-                        MessageBox.Show(this, "Missing directory: \n" + m_installationFullPathSubDirectory + "\n\n Failed to unzip: \n" + m_installationFullPathSubDirectory,
+                        MessageBox.Show(this, "Missing directory: \n" + m_installationFullPathSubDirectory + "\n\n Failed to unzip: \n" + m_downloadedLocation,
                             "Failed to create directory: " + m_installationSubDirectory, MessageBoxButton.OK, MessageBoxImage.Error);
                     }
 
                     if (isSucess == true)
                     {
-                        // The version comes from the dot-separated parts of the downloaded path,
-                        // the same way as for the local file name.
-                        string[] verStringArr = m_downloadedLocation.Split('.');
+                        // The version comes from the dot-separated parts of the downloaded
+                        // file's name, the same way as for the local file.
+                        string[] verStringArr = Path.GetFileName(m_downloadedLocation).Split('.');
                         m_newInstallationVersion = verStringArr[1] + "." +
                             verStringArr[2] + "." +
                             verStringArr[3] + "." +
@@ -698,7 +705,7 @@ namespace NavigateProInstallerExe
                         else
                         {
                             ConsoleWriteError(ErrorCode.INSTALLATION_FILE_CORRUPTED_ERR_CODE.ToString() +
-                                " - CRC error on Installation file " + m_filenameOpen);
+                                " - CRC error on Installation file " + m_downloadedLocation);
                             QuitApplication(ErrorCode.INSTALLATION_FILE_CORRUPTED_ERR_CODE);
                         }
                     }

@@ -602,7 +602,7 @@ namespace NavigateProInstallerExe
 
             if (m_installFromCommandline)
             {
-                CancelNextStkPanel.Visibility = this.Visibility;
+                CancelNextStkPanel.Visibility = Visibility.Hidden;
             }
 
             m_originalWindowHeight = this.ActualHeight;
