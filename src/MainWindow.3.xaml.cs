@@ -104,8 +104,8 @@ namespace NavigateProInstallerExe
         }
         /// <summary>
         /// Paths are built from Environment.CurrentDirectory, not from the executable location.
-        /// Launching from another directory points every install step at the wrong Installation
-        /// folder.
+        /// Both callers (START_INSTALLATION) first set it to the extracted package folder, so the
+        /// paths hold wherever the installer was launched from.
         /// </summary>
         private void SetupReferencesToIntallationDirectory()
         {
