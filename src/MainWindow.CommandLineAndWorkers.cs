@@ -110,8 +110,8 @@ namespace NavigateProInstallerExe
                             "CRC Error", MessageBoxButton.OK, MessageBoxImage.Error);
                         // The installing flag is cleared and the new-installation flag is set, so
                         // a later run does not see a half-finished install.
-                        m_registryManager.WriteRegistry("NavigateProInstalling", (int)0);
-                        m_registryManager.WriteRegistry("NavigateProNewInstallation", (int)1);
+                        m_registryManager.WriteRegistry("NavigateProInstalling", 0);
+                        m_registryManager.WriteRegistry("NavigateProNewInstallation", 1);
                         m_isInstallationCompleted = true;
                         AllowWindowsRestart();
                         if (File.Exists("NavigateRegistry_Backup.reg"))
@@ -581,8 +581,8 @@ namespace NavigateProInstallerExe
                                  {
                                      MessageBox.Show(this, "There is CRC error on this file: " + m_downloadedLocation + "\n\n Installer will quit.",
                                          "CRC Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                                     m_registryManager.WriteRegistry("NavigateProInstalling", (int)0);
-                                     m_registryManager.WriteRegistry("NavigateProNewInstallation", (int)1);
+                                     m_registryManager.WriteRegistry("NavigateProInstalling", 0);
+                                     m_registryManager.WriteRegistry("NavigateProNewInstallation", 1);
                                      m_isInstallationCompleted = true;
                                      AllowWindowsRestart();
                                      if (File.Exists("NavigateRegistry_Backup.reg"))
@@ -689,8 +689,8 @@ namespace NavigateProInstallerExe
                         {
                             MessageBox.Show(this, "There is CRC error on this file: " + m_downloadedLocation + "\n\n Installer will quit.",
                                 "CRC Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                            m_registryManager.WriteRegistry("NavigateProInstalling", (int)0);
-                            m_registryManager.WriteRegistry("NavigateProNewInstallation", (int)1);
+                            m_registryManager.WriteRegistry("NavigateProInstalling", 0);
+                            m_registryManager.WriteRegistry("NavigateProNewInstallation", 1);
                             m_isInstallationCompleted = true;
                             AllowWindowsRestart();
                             if (File.Exists("NavigateRegistry_Backup.reg"))

@@ -347,17 +347,17 @@ namespace NavigateProInstallerExe
             string strDebugEnable = m_registryManager.ReadAndCreateRegistryMemberIntType("InstallerDebug", 0);
             m_isDebugEnable = (strDebugEnable == "1") ? true : false;
 
-            string strPrevNPInstalling = (string)m_registryManager.ReadAndCreateRegistryMemberIntType("NavigateProInstalling", 0);
+            string strPrevNPInstalling = m_registryManager.ReadAndCreateRegistryMemberIntType("NavigateProInstalling", 0);
             // "1" means a previous install was marked as in progress, so it is treated as not
             // completed.
             m_wasPrevInstalledCompleted = (strPrevNPInstalling == "1") ? false : true;
 
-            string strHeadsetEnabled = (string)m_registryManager.ReadAndCreateRegistryMemberIntType("PlantronicsHeadsetSupportEnable", 0);
+            string strHeadsetEnabled = m_registryManager.ReadAndCreateRegistryMemberIntType("PlantronicsHeadsetSupportEnable", 0);
             m_isPlantronicesHeadSupport = (strHeadsetEnabled == "0") ? false : true;
             m_isPlantronicsInstalled = m_isPlantronicesHeadSupport;
 
-            string strPrevOfficialRelease = (string)m_registryManager.ReadAndCreateRegistryMemberStrType("NavigateProPreviousInstalledOfficialVersion", "Unknown");
-            string strPrevInternalRelease = (string)m_registryManager.ReadAndCreateRegistryMemberStrType("NavigateProPreviousInstalledInternalVersion", "Unknown");
+            string strPrevOfficialRelease = m_registryManager.ReadAndCreateRegistryMemberStrType("NavigateProPreviousInstalledOfficialVersion", "Unknown");
+            string strPrevInternalRelease = m_registryManager.ReadAndCreateRegistryMemberStrType("NavigateProPreviousInstalledInternalVersion", "Unknown");
 
             string strShowUninstalled = m_registryManager.ReadAndCreateRegistryMemberIntType("UninstalledComponentShow", 0);
             m_isShowUninstalledComp = (strShowUninstalled == "0") ? false : true;
