@@ -36,7 +36,7 @@ namespace NavigateProInstallerExe{
                         // checks. If support is not being added, or the Startup status is neither
                         // old nor missing, the loop falls straight through into that state on the
                         // next pass.
-                        m_installationState = m_installationState = Enum_InstallationState.UNINSTALLING_PLANTRONICES_SpokesSDKStartup;
+                        m_installationState = Enum_InstallationState.UNINSTALLING_PLANTRONICES_SpokesSDKStartup;
                         runNextStateNow = false;
                         if (m_addPlantronicsSupport)
                         {

@@ -48,7 +48,7 @@ namespace NavigateProInstallerExe
                     // SDK startup component is missing or older than the one shipped.
                     case Enum_InstallationState.START_UNINSTALL_ALL_PLANTRONICS_SUPPORT:
                         debug = m_installationState.ToString();
-                        m_installationState = m_installationState = Enum_InstallationState.UNINSTALLING_PLANTRONICES_SpokesSDKStartup;
+                        m_installationState = Enum_InstallationState.UNINSTALLING_PLANTRONICES_SpokesSDKStartup;
                         bInstallCompleted = false;
 
                         if (m_addPlantronicsSupport == true)
@@ -604,7 +604,7 @@ namespace NavigateProInstallerExe
                 // console prompt before the process exits.
                 if (m_installFromCommandline)
                 {
-                    keybd_event(VK_RETURN, 0, 1, 0);
+                    keybd_event(VK_RETURN, 0, KEYEVENTF_EXTENTEDKEY, 0);
                 }
                 Environment.Exit(5);
             }
@@ -630,7 +630,7 @@ namespace NavigateProInstallerExe
                         m_installationState = Enum_InstallationState.LAUNCH_NAVIGATE_PRO;
                     }
                 }
-                keybd_event(VK_RETURN, 0, 1, 0);
+                keybd_event(VK_RETURN, 0, KEYEVENTF_EXTENTEDKEY, 0);
                 Environment.Exit(m_isInstallationFailed ? (int)ErrorCode.INSTALLATION_FAILED : 0);
             }
 
