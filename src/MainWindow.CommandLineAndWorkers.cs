@@ -491,7 +491,7 @@ namespace NavigateProInstallerExe
             else
             {
                 //Send VK_RETURN key as current default UI button so automation test can quit
-                keybd_event(VK_RETURN, KEYBOARD_HW_SCAN_CODE, KEYEVENTF_EXTENTEDKEY, 0);
+                keybd_event(VK_RETURN, KEYBOARD_HW_SCAN_CODE, KEYEVENTF_EXTENDEDKEY, 0);
                 keybd_event(VK_RETURN, KEYBOARD_HW_SCAN_CODE, 3, 0);
                 Environment.Exit((int)ErrorCode.INSTALLATION_FILE_NOT_FOUND_ERR_CODE);
             }
@@ -770,7 +770,7 @@ namespace NavigateProInstallerExe
                     if (m_installFromCommandline)
                     {
                         //Send VK_RETURN key as current default UI button so automation test can quit
-                        keybd_event(VK_RETURN, 0, KEYEVENTF_EXTENTEDKEY, 0);
+                        keybd_event(VK_RETURN, 0, KEYEVENTF_EXTENDEDKEY, 0);
                     }
                     // The exit code matches the download-failure code listed in the help output.
                     Environment.Exit((int)ErrorCode.FAIL_IN_DOWNLOADING_INSTALLATION_FILE);

@@ -287,7 +287,7 @@ namespace NavigateProInstallerExe
 
         private const byte VK_RETURN = 0x0D;
         private const byte KEYBOARD_HW_SCAN_CODE = 0x1C;
-        private const uint KEYEVENTF_EXTENTEDKEY = 0x0001;
+        private const uint KEYEVENTF_EXTENDEDKEY = 0x0001;
         // A COPYDATASTRUCT pointer only reaches another process with WM_COPYDATA.
         private const uint WM_UPGRADE_NAVIGATE_PRO = 0x004A;
         private const int OS_ANYSERVER = 29;

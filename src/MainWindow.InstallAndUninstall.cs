@@ -176,7 +176,7 @@ namespace NavigateProInstallerExe
                 // presumably so the waiting console prompt is redrawn.
                 if (m_installFromCommandline == true)
                 {
-                    keybd_event(VK_RETURN, KEYBOARD_HW_SCAN_CODE, KEYEVENTF_EXTENTEDKEY, 0);
+                    keybd_event(VK_RETURN, KEYBOARD_HW_SCAN_CODE, KEYEVENTF_EXTENDEDKEY, 0);
                 }
                 Environment.Exit((int)error);
             }

@@ -604,7 +604,7 @@ namespace NavigateProInstallerExe
                 // console prompt before the process exits.
                 if (m_installFromCommandline)
                 {
-                    keybd_event(VK_RETURN, 0, KEYEVENTF_EXTENTEDKEY, 0);
+                    keybd_event(VK_RETURN, 0, KEYEVENTF_EXTENDEDKEY, 0);
                 }
                 Environment.Exit(5);
             }
@@ -630,7 +630,7 @@ namespace NavigateProInstallerExe
                         m_installationState = Enum_InstallationState.LAUNCH_NAVIGATE_PRO;
                     }
                 }
-                keybd_event(VK_RETURN, 0, KEYEVENTF_EXTENTEDKEY, 0);
+                keybd_event(VK_RETURN, 0, KEYEVENTF_EXTENDEDKEY, 0);
                 Environment.Exit(m_isInstallationFailed ? (int)ErrorCode.INSTALLATION_FAILED : 0);
             }
 

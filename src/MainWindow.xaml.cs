@@ -220,7 +220,7 @@ namespace NavigateProInstallerExe
                 // Sends an Enter key press so the attached console shows its prompt again after
                 // the help text, which a GUI process prints without ending the line the prompt is
                 // waiting on.
-                keybd_event(VK_RETURN, KEYBOARD_HW_SCAN_CODE, KEYEVENTF_EXTENTEDKEY, 0);
+                keybd_event(VK_RETURN, KEYBOARD_HW_SCAN_CODE, KEYEVENTF_EXTENDEDKEY, 0);
                 Environment.Exit(0);
                 return;
             }
@@ -228,7 +228,7 @@ namespace NavigateProInstallerExe
             {
                 ShowErrorCodesToConsole(false);
                 ConsoleWriteOutput("Error Codes shown success");
-                keybd_event(VK_RETURN, KEYBOARD_HW_SCAN_CODE, KEYEVENTF_EXTENTEDKEY, 0);
+                keybd_event(VK_RETURN, KEYBOARD_HW_SCAN_CODE, KEYEVENTF_EXTENDEDKEY, 0);
                 Environment.Exit(0);
                 return;
             }
