@@ -134,25 +134,22 @@ namespace NavigateProInstallerExe
             IntPtr pCopyDataStruct = IntPtr.Zero;
             try
             {
-                string topic = m_navigatePro;
-                IntPtr win0 = windowHandle;
-                if (win0 != IntPtr.Zero)
+                if (windowHandle != IntPtr.Zero)
                 {
                     COPYDATASTRUCT cds = new COPYDATASTRUCT();
-                    string messageData = message;
                     // dwData tags the payload kind for the receiver. Both senders in this file use
                     // 2.
                     cds.dwData = (IntPtr)2;
                     // The byte count includes the terminating null of the ANSI copy. For example,
                     // "Quit Now" is 8 characters, which gives 9 bytes.
-                    cds.cbData = messageData.Length + 1;
-                    cds.lpData = Marshal.StringToHGlobalAnsi(messageData);
+                    cds.cbData = message.Length + 1;
+                    cds.lpData = Marshal.StringToHGlobalAnsi(message);
                     pCopyDataStruct = Marshal.AllocCoTaskMem(Marshal.SizeOf(cds));
                     // false because the freshly allocated block holds no earlier structure to
                     // release.
                     Marshal.StructureToPtr(cds, pCopyDataStruct, false);
 
-                    SendMessage(win0, WM_UPGRADE_NAVIGATE_PRO, IntPtr.Zero, pCopyDataStruct);
+                    SendMessage(windowHandle, WM_UPGRADE_NAVIGATE_PRO, IntPtr.Zero, pCopyDataStruct);
                     Marshal.FreeHGlobal(cds.lpData);
                 }
                 else
@@ -207,10 +204,9 @@ namespace NavigateProInstallerExe
                 if (processThreadID != 0 || hWnd != IntPtr.Zero)
                 {
                     COPYDATASTRUCT cds = new COPYDATASTRUCT();
-                    string messageData = message;
                     cds.dwData = (IntPtr)2;
-                    cds.cbData = messageData.Length + 1;
-                    cds.lpData = Marshal.StringToHGlobalAnsi(messageData);
+                    cds.cbData = message.Length + 1;
+                    cds.lpData = Marshal.StringToHGlobalAnsi(message);
                     pCopyDataStruct = Marshal.AllocCoTaskMem(Marshal.SizeOf(cds));
                     Marshal.StructureToPtr(cds, pCopyDataStruct, false);
 

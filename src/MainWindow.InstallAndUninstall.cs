@@ -99,7 +99,6 @@ namespace NavigateProInstallerExe
         }
         public string GetCurrentWorkingDirectory()
         {
-            string execDir = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
             return Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
         }
         /// <summary>
@@ -422,10 +421,9 @@ namespace NavigateProInstallerExe
                     // steps still have to run. /quiet suppresses the UI that /passive would show.
                     string arguments = "/x " + "\"" + productCode + "\" /norestart /passive /quiet";
                     string processToRun = "msiexec";
-                    string pArguments = arguments;
                     try
                     {
-                        ExecuteCommandlineObject(processToRun, pArguments, m_workingdirectory);
+                        ExecuteCommandlineObject(processToRun, arguments, m_workingdirectory);
                     }
                     catch (Exception)
                     {
@@ -462,10 +460,9 @@ namespace NavigateProInstallerExe
             {
                 string arguments = "/x " + "\"" + prodCode + "\" /norestart /passive /quiet";
                 string processToRun = "msiexec";
-                string pArguments = arguments;
                 try
                 {
-                    ExecuteCommandlineObject(processToRun, pArguments, m_workingdirectory);
+                    ExecuteCommandlineObject(processToRun, arguments, m_workingdirectory);
                 }
                 catch (Exception)
                 {
@@ -542,11 +539,10 @@ namespace NavigateProInstallerExe
 
                 string arguments = "/x " + "\"" + m_svdCurrentInstalledProductCode + "\" /norestart /passive /quiet";
                 string processToRun = "msiexec";
-                string pArguments = arguments;
                 string workingDirectory = m_extractWhereTo;
                 try
                 {
-                    CommandLine commandPrompt = new CommandLine(processToRun, pArguments, workingDirectory);
+                    CommandLine commandPrompt = new CommandLine(processToRun, arguments, workingDirectory);
                     commandPrompt.Exited += commandPrompt_CleanupExited;
                     commandPrompt.BeginRun();
                     status = true;
@@ -571,11 +567,10 @@ namespace NavigateProInstallerExe
             {
                 string arguments = "/x " + "\"" + m_svdCurrentInstalledProductCode + "\" /norestart /passive /quiet";
                 string processToRun = "msiexec";
-                string pArguments = arguments;
                 string workingDirectory = m_extractWhereTo;
                 try
                 {
-                    CommandLine commandPrompt = new CommandLine(processToRun, pArguments, workingDirectory);
+                    CommandLine commandPrompt = new CommandLine(processToRun, arguments, workingDirectory);
                     commandPrompt.Exited += commandPrompt_CleanupExited;
                     commandPrompt.BeginRun();
                     status = true;
@@ -711,13 +706,10 @@ namespace NavigateProInstallerExe
 
         private void UninstalledSelectedToUnInstallPlantroniceSupportSpokesSDKStartup()
         {
-            string filename = m_workingdirectory + @"\Plantronics\HubSDKStartup.msi";
-
             // An empty product code still launches msiexec with an empty quoted argument. msiexec
             // then fails, and the exit handler still fires so the sequence continues.
             string arguments = "/x " + "\"" + m_plantronics_HUB_SDK_Startup_CurrentInstalledProductCode + "\" /passive /quiet";
             string processToRun = "msiexec";
-            string pArguments = arguments;
             string workingDirectory = m_extractWhereTo;
             try
             {
@@ -725,7 +717,7 @@ namespace NavigateProInstallerExe
                 // with an empty product code resets it to false.
                 m_isPlantronicsInstalled = (m_plantronics_HUB_SDK_Startup_CurrentInstalledProductCode.Length > 0) ? true : false;
 
-                CommandLine commandPrompt = new CommandLine(processToRun, pArguments, workingDirectory);
+                CommandLine commandPrompt = new CommandLine(processToRun, arguments, workingDirectory);
                 commandPrompt.Exited += commandPrompt_UninstallPlantronicsExited;
                 commandPrompt.BeginRun();
             }
@@ -739,17 +731,14 @@ namespace NavigateProInstallerExe
 
         private void UninstalledSelectedToUnInstallPlantroniceSupportSpokesSDKRuntime()
         {
-            string filename = m_workingdirectory + @"\Plantronics\HubSDKRuntime.msi";
-
             string arguments = "/x " + "\"" + m_plantronics_HUB_SDK_RUNTIME_CurrentInstalledProductCode + "\" /passive /quiet";
             string processToRun = "msiexec";
-            string pArguments = arguments;
             string workingDirectory = m_extractWhereTo;
             try
             {
                 m_isPlantronicsInstalled = (m_plantronics_HUB_SDK_RUNTIME_CurrentInstalledProductCode.Length > 0) ? true : false;
 
-                CommandLine commandPrompt = new CommandLine(processToRun, pArguments, workingDirectory);
+                CommandLine commandPrompt = new CommandLine(processToRun, arguments, workingDirectory);
                 commandPrompt.Exited += commandPrompt_UninstallPlantronicsExited;
                 commandPrompt.BeginRun();
             }
@@ -763,17 +752,14 @@ namespace NavigateProInstallerExe
 
         private void UninstalledSelectedToUnInstallPlantroniceSupportSpokesSDKNativeRuntime()
         {
-            string filename = m_workingdirectory + @"\Plantronics\HubSDKNativeRuntime.msi";
-
             string arguments = "/x " + "\"" + m_plantronics_HUB_SDK_NATIVE_RUNTIME_CurrentInstalledProductCode + "\" /passive /quiet";
             string processToRun = "msiexec";
-            string pArguments = arguments;
             string workingDirectory = m_extractWhereTo;
             try
             {
                 m_isPlantronicsInstalled = (m_plantronics_HUB_SDK_NATIVE_RUNTIME_CurrentInstalledProductCode.Length > 0) ? true : false;
 
-                CommandLine commandPrompt = new CommandLine(processToRun, pArguments, workingDirectory);
+                CommandLine commandPrompt = new CommandLine(processToRun, arguments, workingDirectory);
                 commandPrompt.Exited += commandPrompt_UninstallPlantronicsExited;
                 commandPrompt.BeginRun();
             }
@@ -815,15 +801,12 @@ namespace NavigateProInstallerExe
 
         private void UnInstallPlantroniceSupportSpokesSDKStartup()
         {
-            string filename = m_workingdirectory + @"\Plantronics\HubSDKStartup.msi";
-
             string arguments = "/x " + "\"" + m_plantronics_HUB_SDK_Startup_CurrentInstalledProductCode + "\" /passive /quiet";
             string processToRun = "msiexec";
-            string pArguments = arguments;
             string workingDirectory = m_workingdirectory;
             try
             {
-                ExecuteCommandlineObject(processToRun, pArguments, workingDirectory);
+                ExecuteCommandlineObject(processToRun, arguments, workingDirectory);
             }
             catch (Exception)
             {
@@ -835,15 +818,12 @@ namespace NavigateProInstallerExe
 
         private void UnInstallPlantroniceSupportSpokesSDKRuntime()
         {
-            string filename = m_workingdirectory + @"\Plantronics\HubSDKRuntime.msi";
-
             string arguments = "/x " + "\"" + m_plantronics_HUB_SDK_RUNTIME_CurrentInstalledProductCode + "\" /passive /quiet";
             string processToRun = "msiexec";
-            string pArguments = arguments;
             string workingDirectory = m_workingdirectory;
             try
             {
-                ExecuteCommandlineObject(processToRun, pArguments, workingDirectory);
+                ExecuteCommandlineObject(processToRun, arguments, workingDirectory);
             }
             catch (Exception)
             {
@@ -855,15 +835,12 @@ namespace NavigateProInstallerExe
 
         private void UnInstallPlantroniceSupportSpokesSDKNativeRuntime()
         {
-            string filename = m_workingdirectory + @"\Plantronics\HubSDKNativeRuntime.msi";
-
             string arguments = "/x " + "\"" + m_plantronics_HUB_SDK_NATIVE_RUNTIME_CurrentInstalledProductCode + "\" /passive /quiet";
             string processToRun = "msiexec";
-            string pArguments = arguments;
             string workingDirectory = m_workingdirectory;
             try
             {
-                ExecuteCommandlineObject(processToRun, pArguments, workingDirectory);
+                ExecuteCommandlineObject(processToRun, arguments, workingDirectory);
             }
             catch (Exception)
             {
@@ -885,11 +862,10 @@ namespace NavigateProInstallerExe
             // these packages.
             string arguments = "/i " + "\"" + filename + "\"";
             string processToRun = "msiexec";
-            string pArguments = arguments;
             string workingDirectory = m_plantronicsDirectory;
             try
             {
-                ExecuteCommandlineObject(processToRun, pArguments, workingDirectory);
+                ExecuteCommandlineObject(processToRun, arguments, workingDirectory);
             }
             catch (Exception)
             {
@@ -907,11 +883,10 @@ namespace NavigateProInstallerExe
 
             string arguments = "/i " + "\"" + filename + "\"";
             string processToRun = "msiexec";
-            string pArguments = arguments;
             string workingDirectory = m_plantronicsDirectory;
             try
             {
-                ExecuteCommandlineObject(processToRun, pArguments, workingDirectory);
+                ExecuteCommandlineObject(processToRun, arguments, workingDirectory);
             }
             catch (Exception)
             {
@@ -929,11 +904,10 @@ namespace NavigateProInstallerExe
 
             string arguments = "/i " + "\"" + filename + "\"";
             string processToRun = "msiexec";
-            string pArguments = arguments;
             string workingDirectory = m_plantronicsDirectory;
             try
             {
-                ExecuteCommandlineObject(processToRun, pArguments, workingDirectory);
+                ExecuteCommandlineObject(processToRun, arguments, workingDirectory);
             }
             catch (Exception)
             {
@@ -979,13 +953,12 @@ namespace NavigateProInstallerExe
             }
             string arguments = "/i " + "\"" + filename + "\" /passive /quiet";
             string processToRun = "msiexec";
-            string pArguments = arguments;
             // The install runs with the headset SDK folder as its working directory, so Spoke.dll
             // can be resolved even when the SDK hub is absent.
             string workingDirectory = m_plantronicsDirectory;   // to resolve Spoke.dll access when Plantroics SDK Hub is not installed
             try
             {
-                ExecuteCommandlineObject(processToRun, pArguments, workingDirectory);
+                ExecuteCommandlineObject(processToRun, arguments, workingDirectory);
             }
             catch (Exception)
             {

@@ -184,7 +184,6 @@ namespace NavigateProInstallerExe
             m_isServerPlatform = IsOS(OS_ANYSERVER);
             HandleNavigateProRunning();
 
-            string[] args = Environment.GetCommandLineArgs();
             bool bHasCommandLine = GetCommandLineArguments(ref m_dictionaryCommandLineArgument);
 
             m_isAutoInstall = false;
@@ -714,7 +713,6 @@ namespace NavigateProInstallerExe
 
         public Process GetParentProcess()
         {
-            var proc = Process.GetCurrentProcess();
             var parent = GetParent(Process.GetCurrentProcess());
             return parent;
         }
@@ -794,8 +792,7 @@ namespace NavigateProInstallerExe
 
         public void ConsoleWriteError(string str)
         {
-            string strError = str;
-            System.Console.Error.WriteLine(strError);
+            System.Console.Error.WriteLine(str);
             if (m_isOutputToLogFile && (m_errorFileStreamWriter != null))
             {
                 m_errorFileStreamWriter.Flush();
