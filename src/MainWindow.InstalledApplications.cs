@@ -46,13 +46,13 @@ namespace NavigateProInstallerExe
 
             ValidateInstalledApplicationCircularProgressBar.Visibility = Visibility.Visible;
 
-            BackgroundWorker _backgroundWorker_FileNameList = new BackgroundWorker();
-            _backgroundWorker_FileNameList.WorkerReportsProgress = true;
-            _backgroundWorker_FileNameList.DoWork += new DoWorkEventHandler(DoWork_ValidateInstalledApplication);
-            _backgroundWorker_FileNameList.RunWorkerCompleted += new RunWorkerCompletedEventHandler(DoWork_CompletedValidateInstalledApplication);
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.WorkerReportsProgress = true;
+            worker.DoWork += new DoWorkEventHandler(DoWork_ValidateInstalledApplication);
+            worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(DoWork_CompletedValidateInstalledApplication);
             // DoWork runs on a pool thread. RunWorkerCompleted is raised on the UI thread because
             // this method is called from it.
-            _backgroundWorker_FileNameList.RunWorkerAsync();
+            worker.RunWorkerAsync();
         }
 
         // ----------------------------------------------------------------
@@ -61,11 +61,11 @@ namespace NavigateProInstallerExe
         private void GetInstallationFromInternet()
         {
 
-            BackgroundWorker _backgroundWorker_DownloadData = new BackgroundWorker();
-            _backgroundWorker_DownloadData.WorkerReportsProgress = true;
-            _backgroundWorker_DownloadData.DoWork += new DoWorkEventHandler(DoWork_downloadInstallationFile);
-            _backgroundWorker_DownloadData.RunWorkerCompleted += new RunWorkerCompletedEventHandler(DoWork_CompletedDownloadInstallation);
-            _backgroundWorker_DownloadData.RunWorkerAsync();
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.WorkerReportsProgress = true;
+            worker.DoWork += new DoWorkEventHandler(DoWork_downloadInstallationFile);
+            worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(DoWork_CompletedDownloadInstallation);
+            worker.RunWorkerAsync();
 
         }
 
@@ -367,13 +367,13 @@ namespace NavigateProInstallerExe
             proceedNextInstallationStep();
 
             // waiting..
-            BackgroundWorker _backgroundWorker_DownloadData = new BackgroundWorker();
-            _backgroundWorker_DownloadData.WorkerReportsProgress = true;
-            _backgroundWorker_DownloadData.DoWork += new DoWorkEventHandler(DoWork_WaitForInstallationComplete);
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.WorkerReportsProgress = true;
+            worker.DoWork += new DoWorkEventHandler(DoWork_WaitForInstallationComplete);
             // DoWork_CompletedInstallation runs on the UI thread only after the wait worker
             // returns.
-            _backgroundWorker_DownloadData.RunWorkerCompleted += new RunWorkerCompletedEventHandler(DoWork_CompletedInstallation);
-            _backgroundWorker_DownloadData.RunWorkerAsync();
+            worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(DoWork_CompletedInstallation);
+            worker.RunWorkerAsync();
         }
 
         public void StartOnlyPlantronicsSuportInstallation()
@@ -385,11 +385,11 @@ namespace NavigateProInstallerExe
             InstallOnlyPlantronicsSuport();
 
             // waiting..
-            BackgroundWorker _backgroundWorker_DownloadData = new BackgroundWorker();
-            _backgroundWorker_DownloadData.WorkerReportsProgress = true;
-            _backgroundWorker_DownloadData.DoWork += new DoWorkEventHandler(DoWork_WaitForInstallationComplete);
-            _backgroundWorker_DownloadData.RunWorkerCompleted += new RunWorkerCompletedEventHandler(DoWork_CompletedInstallation);
-            _backgroundWorker_DownloadData.RunWorkerAsync();
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.WorkerReportsProgress = true;
+            worker.DoWork += new DoWorkEventHandler(DoWork_WaitForInstallationComplete);
+            worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(DoWork_CompletedInstallation);
+            worker.RunWorkerAsync();
         }
     }
 }
