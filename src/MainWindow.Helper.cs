@@ -26,7 +26,7 @@ namespace NavigateProInstallerExe
     /// HELPER FUNCTIONS START HERE
     /// ------------------------------
 
-    public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyChanged, System.Windows.Markup.IComponentConnector
+    public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyChanged
     {
         #region Helper Functions
 

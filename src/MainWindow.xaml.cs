@@ -24,7 +24,9 @@ using DownloadExchange;
 
 namespace NavigateProInstallerExe
 {
-    /// <summary>    /// Interaction logic for MainWindow.xaml    /// </summary>
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
         private bool m_isLaunchNavigateProOnCompleteInstallation = true;
