@@ -229,9 +229,8 @@ namespace NavigateProInstallerExe
                     MessageBox.Show(this, "NavigatedSFB Centre is not running", @"Navigate SFB Call Panel", MessageBoxButton.YesNo, MessageBoxImage.Hand);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string cErr = ex.Message;
                 isSent = false;
             }
             finally

@@ -90,7 +90,7 @@ namespace NavigateProInstallerExe
             {
                 ExecuteCommandlineObject(processToRun, arguments, m_exePath);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 m_isInstallationCompleted = true;
                 m_isInstallationFailed = true;

@@ -697,7 +697,7 @@ namespace NavigateProInstallerExe
                 m_registryManager.ReadRegistrFromWindowErrorReportSetting("DumpCount", false);
                 IsReadRegistrFromWindowErrorReportSetting = true;
             }
-            catch (Exception exp)
+            catch (Exception)
             {
                 IsReadRegistrFromWindowErrorReportSetting = false;
             }
@@ -746,7 +746,7 @@ namespace NavigateProInstallerExe
                     {
                         text = File.ReadAllLines(sFilePath);
                     }
-                    catch (Exception e0)
+                    catch (Exception)
                     {
                         try
                         {

@@ -45,7 +45,7 @@ namespace NavigateProInstallerExe
                             ExecuteCommandlineObject(applicationName, arguments, m_workingdirectory, false);
                             isRestored = true;
                         }
-                        catch (Exception ex1)
+                        catch (Exception)
                         {
                             // A failed launch ends the installation as failed and releases anyone
                             // waiting on the completion event.
@@ -58,10 +58,9 @@ namespace NavigateProInstallerExe
                     else
                         isRestored = false;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     isRestored = false;
-                    string message = ex.Message;
                 }
             }
             return isRestored;
@@ -88,7 +87,7 @@ namespace NavigateProInstallerExe
                             ExecuteCommandlineObject(applicationName, arguments, m_workingdirectory, false);
                             isRestored = true;
                         }
-                        catch (Exception ex1)
+                        catch (Exception)
                         {
                             isRestored = false;
                             m_isInstallationCompleted = true;
@@ -99,10 +98,9 @@ namespace NavigateProInstallerExe
                     else
                         isRestored = false;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     isRestored = false;
-                    string message = ex.Message;
                 }
             }
             return isRestored;
@@ -137,7 +135,7 @@ namespace NavigateProInstallerExe
                     ExecuteCommandlineObject(applicationName, arguments, m_workingdirectory, false);
                     isCleanupDone = true;
                 }
-                catch (Exception ex1)
+                catch (Exception)
                 {
                     isCleanupDone = false;
                     m_isInstallationCompleted = true;
@@ -223,9 +221,8 @@ namespace NavigateProInstallerExe
                 m_isNavigateProRuning = true;
                 m_launchNavigateProProcess.Start();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string message = ex.Message;
                 MessageBox.Show(this, "Fail in starting Navigate Pro II", "Warning: failed to forum", MessageBoxButton.OK, MessageBoxImage.Warning);
                 m_launchNavigateProProcess = null;
                 m_isNavigateProRuning = false;
@@ -256,9 +253,8 @@ namespace NavigateProInstallerExe
                 m_isNavigateProRuning = true;
                 m_launchNavigateProProcess.Start();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string message = ex.Message;
                 MessageBox.Show("Fail in starting SelectVoiceDesktop", "Warning: failed to forum", MessageBoxButton.OK, MessageBoxImage.Warning);
                 m_launchNavigateProProcess = null;
                 m_isNavigateProRuning = false;
@@ -274,7 +270,7 @@ namespace NavigateProInstallerExe
                 Directory.SetCurrentDirectory(path);
                 isChanged = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
             return isChanged;
@@ -384,7 +380,6 @@ namespace NavigateProInstallerExe
             {
                 string errMsg = "Failed in " + applicationName + " " + arguments + " in " + workingDirectory + "\r\n";
                 errMsg += ex.ToString();
-                string Message = ex.Message;
                 ProgressString = ProgressString + errMsg + "\n";
                 // Rethrown with the command text so callers can mark the installation failed.
                 throw new Exception(errMsg);

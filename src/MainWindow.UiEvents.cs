@@ -777,12 +777,11 @@ namespace NavigateProInstallerExe
                 response.Close();
                 return (response.StatusCode == HttpStatusCode.OK);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // No response!
                 if (StartupNormalUserBorder.Visibility == Visibility.Collapsed)
                 {
-                    string ms = ex.Message;
                     MessageBox.Show(this, downloadFileName + " installation file is not available for download. \n\nPlease choose another file in the Support settings",
                         "Error: " + downloadFileName + " is not available.",
                         MessageBoxButton.OK, MessageBoxImage.Error);

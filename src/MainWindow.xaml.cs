@@ -377,7 +377,7 @@ namespace NavigateProInstallerExe
                     m_updatesAutoCheckPwd = DecryptString(m_updatesAutoCheckPwd);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 m_updatesAutoCheckPwd = "";
             }
@@ -393,7 +393,7 @@ namespace NavigateProInstallerExe
                     m_registryManager.WriteRegistryToLocalMachineSetting("GuidSerialNumber", strGuid);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 string strGuid = Guid.NewGuid().ToString();
                 m_registryManager.WriteRegistryToLocalMachineSetting("GuidSerialNumber", strGuid);
@@ -466,10 +466,8 @@ namespace NavigateProInstallerExe
                                 cc.FlushFinalBlock();
                                 cc.Close();
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
-                                string msg = ex.Message;
-                                string stackCallTrace = ex.StackTrace;
                             }
                         }
                         // The plaintext was written as UTF-16 (Encoding.Unicode) by EncryptString,
@@ -478,10 +476,8 @@ namespace NavigateProInstallerExe
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string msg = ex.Message;
-                string stackCallTrace = ex.StackTrace;
                 // Any failure, including bad Base64, gives an empty string rather than an
                 // exception, so callers must treat "" as "no password".
                 strOut = "";
@@ -525,7 +521,7 @@ namespace NavigateProInstallerExe
             {
                 guid = m_registryManager.ReadRegistry("GuidSerialNumber", true);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 GenerateGuidStr(ref guid, true);
                 m_registryManager.WriteRegistryToLocalMachineSetting("GuidSerialNumber", guid);
@@ -539,7 +535,7 @@ namespace NavigateProInstallerExe
             {
                 m_registryManager.FetchGuidSerialFromXmlFile("GuidSerialNumber", ref guid);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (guid.Length == 0)
                 {
