@@ -286,7 +286,8 @@ namespace NavigateProInstallerExe
                 {
                     // Runs on a pool thread and nobody awaits the task, so the caller does not
                     // block; the loop polls every second until the process appears.
-                    if(Process.GetProcessesByName("NavigateSFB_GUI").Count() > 0)                    {
+                    if(Process.GetProcessesByName("NavigateSFB_GUI").Count() > 0)
+                    {
                         isReady = true;
                         return;
                     }
@@ -353,7 +354,6 @@ namespace NavigateProInstallerExe
             process.BeginErrorReadLine();
             process.StandardOutput.ReadToEnd();
             process.WaitForExit();
-            _ = process.ExitCode;
             process.Close();
         }
 
