@@ -304,7 +304,7 @@ namespace NavigateProInstallerExe
         private void SaveUsersProfileInNavigatePro()
         {
             SavingUserPreferences.Visibility = Visibility.Visible;
-            m_debugExecSequenceNumber = NormalModeHt;
+            m_debugExecSequenceNumber = 300;
             DebugShowWindowsMessagebox("SaveUsersProfileInNavigatePro()\n");
             int compareResult = 0;
             try

@@ -60,7 +60,7 @@ namespace NavigateProInstallerExe
         {
             StartupNormalUserBorder.Visibility = Visibility.Visible;
             StartupEngineeringSupportBorder.Visibility = Visibility.Collapsed;
-            Height = 300;
+            Height = NormalModeHt;
         }
 
         /// <summary>

@@ -606,8 +606,8 @@ namespace NavigateProInstallerExe
             m_originalWindowWidth = this.ActualWidth;
 
             // The full window size is recorded first so it can be restored after the window is
-            // shrunk to 300 pixels high.
-            this.Height = 300;
+            // shrunk to the start screen's height.
+            this.Height = NormalModeHt;
 
             DisallowWindowsRestart();
 
